@@ -30,7 +30,7 @@ namespace Velbevan.Server.MyLibs
                 case 0:
                     return GetCollectCommand(args);
                 default:
-                    Logger.Instence.Debug("Collect Id:{0} UnKnown", new object[] { args.collectId });
+                    Logger.Instence.Debug("Collect Id:{0} UnKnown", args.collectId);
                     break;
             }
             return null;
@@ -43,7 +43,7 @@ namespace Velbevan.Server.MyLibs
             byte[] crc = StrTool.CRC_16(datas, 0, datas.Length - 2);
             if (crc[1] != datas[datas.Length - 1] || crc[0] != datas[datas.Length - 2])
             {
-                Logger.Instence.Debug("LRC Check Error calc:[{0}][{1}] rec:[{2}][{3}]", new object[] { crc[1], crc[0], datas[datas.Length - 1], datas[datas.Length - 2] });
+                Logger.Instence.Debug("LRC Check Error calc:[{0}][{1}] rec:[{2}][{3}]", crc[1], crc[0], datas[datas.Length - 1], datas[datas.Length - 2]);
                 return null;
             }
             List<ParseDataJson> parseDatas = new List<ParseDataJson>();
@@ -122,7 +122,7 @@ namespace Velbevan.Server.MyLibs
                 case TypeName.Temp_Humi:
                     break;
                 default:
-                    Logger.Instence.Debug("Device TypeId:{0} Unknown", new object[] { typeName });
+                    Logger.Instence.Debug("Device TypeId:{0} Unknown", typeName);
                     return null;
             }
 

@@ -9,7 +9,7 @@ namespace Velbevan.Tools
     {
         public static readonly Logger Instence = new Logger();
 
-        public void Debug(string format, object[] args) => Console.WriteLine(format, args);
+        public void Debug(string format, params object[] args) => Console.WriteLine(format, args);
 
         public void Error(string message) => Console.Error.WriteLine(message);
     }
